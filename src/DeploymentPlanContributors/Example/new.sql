@@ -1,0 +1,5 @@
+CREATE TABLE [dbo].[T1] ([Id] INT NOT NULL PRIMARY KEY, [Name] NVARCHAR (50) NULL DEFAULT (''));
+GO
+CREATE VIEW [dbo].[V1] AS SELECT [Id] FROM [dbo].[T1];
+GO
+CREATE VIEW [dbo].[V2] AS SELECT [Id], [Name] FROM [dbo].[T1];

@@ -1,0 +1,3 @@
+CREATE TABLE [dbo].[T1] ([Id] INT NOT NULL PRIMARY KEY, [Legacy] INT NULL);
+GO
+CREATE VIEW [dbo].[V2] AS SELECT [Id] FROM [dbo].[T1];
