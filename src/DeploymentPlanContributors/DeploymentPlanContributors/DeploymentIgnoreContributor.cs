@@ -110,6 +110,12 @@ namespace DeploymentPlanContributors
             }
         }
 
+        public override void ExplicitVisit(AlterTableDropTableElementStatement node)
+        {
+            _tableName = string.Join(".", node.SchemaObjectName.Identifiers.Select(identifier => identifier.Value));
+            base.ExplicitVisit(node);
+        }
+
         public override void ExplicitVisit(AlterTableDropTableElement node)
         {
             if (node.TableElementType == TableElementType.Column)
@@ -121,7 +127,7 @@ namespace DeploymentPlanContributors
 
         public override void ExplicitVisit(AlterTableRebuildStatement node)
         {
-            node.Accept(new DefaultIgnoreVisitor(_visitorLog));
+            node.AcceptChildren(new DefaultIgnoreVisitor(_visitorLog));
             base.ExplicitVisit(node);
         }
 
