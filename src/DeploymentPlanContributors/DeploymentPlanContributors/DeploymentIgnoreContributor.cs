@@ -35,7 +35,7 @@ namespace DeploymentPlanContributors
             }
 
             DeploymentStep currentStep = context.PlanHandle.Head;
-            var inPostDeployScript = false;
+            var pastPreDeployScript = false;
 
             while (currentStep != null)
             {
@@ -44,11 +44,11 @@ namespace DeploymentPlanContributors
 
                 if (stepToCheck is EndPreDeploymentScriptStep)
                 {
-                    inPostDeployScript = true;
+                    pastPreDeployScript = true;
                     continue;
                 }
 
-                if (!inPostDeployScript)
+                if (!pastPreDeployScript)
                 {
                     continue;
                 }
