@@ -29,7 +29,7 @@ namespace DeploymentPlanContributors
                 }
                 else
                 {
-                    arguments.AddRange(arg.Value.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries).ToList());
+                    arguments.AddRange(arg.Value.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries));
 
                 }
             }
